@@ -55,7 +55,7 @@ namespace Evvalin.Services
             }
 
             // Every request path below is relative to this base address.
-            client = new RestClient("https://upload-service.example/");
+            client = new RestClient(Settings.Default.cloudUrl);
         }
 
         public string getEmail()
@@ -397,6 +397,11 @@ namespace Evvalin.Services
             string accessSecret = Settings.Default.awsAccessSecret;
             string accessSessionToken = Settings.Default.awsSessionToken;
             RegionEndpoint region = RegionEndpoint.EUCentral1;
+
+            if (Settings.Default.s3ServiceUrl.Length > 0)
+            {
+                return new AmazonS3Client(accessKey, accessSecret, accessSessionToken, new AmazonS3Config() { ServiceURL = Settings.Default.s3ServiceUrl, ForcePathStyle = true });
+            }
 
             return new AmazonS3Client(accessKey, accessSecret, accessSessionToken, region);
         }
