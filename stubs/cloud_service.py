@@ -51,7 +51,7 @@ class Handler(BaseHTTPRequestHandler):
 
     def form(self):
         length = int(self.headers.get("Content-Length") or 0)
-        fields = parse_qs(self.rfile.read(length).decode())
+        fields = parse_qs(self.rfile.read(length).decode(), keep_blank_values=True)
         return {name: values[0] for name, values in fields.items()}
 
     def account(self):
@@ -64,8 +64,8 @@ class Handler(BaseHTTPRequestHandler):
         path = urlparse(self.path).path
         form = self.form()
         if path == "/api/v1/login":
-            email = form.get("email", "")
-            if not email or ACCOUNTS.get(email) != form.get("password"):
+            email = form.get("email")
+            if email not in ACCOUNTS or ACCOUNTS[email] != form.get("password"):
                 return self.answer(401, {"error": "wrong email or password"})
             token = secrets.token_hex(16)
             tokens[token] = email
