@@ -225,13 +225,12 @@ namespace Evvalin.Services
                         };
 
                         // Add caching headers
-                        uploadRequest.Metadata.Add("Cache-Control", "max-age=3153600");
+                        uploadRequest.Headers.CacheControl = "max-age=3153600";
 
                         // Add the headers provided by the callback
                         foreach (var entry in callback.headers)
                         {
-                            // Server-supplied headers are added after Cache-Control and go into
-                            // the same metadata collection.
+                            // Server-supplied headers go into the object's metadata.
                             uploadRequest.Metadata.Add(entry.Key, entry.Value);
                         }
 
