@@ -121,7 +121,7 @@ namespace Evvalin.Services
 
             // Only 201 Created counts as a signed-in result; any other status, including other 2xx
             // codes, reports failure.
-            var request1 = client.ExecuteAsync<Models.CloudLoginResponse>(request, (response) =>
+            client.ExecuteAsync<Models.CloudLoginResponse>(request, (response) =>
             {
                 if (response.StatusCode == HttpStatusCode.Created)
                 {
@@ -148,7 +148,7 @@ namespace Evvalin.Services
             request.AddQueryParameter("file", upload.key);
             request.AddHeader("Authorization", Settings.Default.cloudToken);
 
-            var request1 = client.ExecuteAsync(request, (response) =>
+            client.ExecuteAsync(request, (response) =>
             {
                 // The local record is removed only after the server answers 204. The sync notice
                 // is sent first and its result is ignored.
@@ -434,7 +434,7 @@ namespace Evvalin.Services
             // This path always reports a regular file, not a screenshot.
             request.AddParameter("isScreenshot", false);
 
-            var request1 = client.ExecuteAsync<Models.CloudStatusResponse>(request, (response) =>
+            client.ExecuteAsync<Models.CloudStatusResponse>(request, (response) =>
             {
                 if (response.StatusCode == HttpStatusCode.Created)
                 {
@@ -453,7 +453,7 @@ namespace Evvalin.Services
             request.Method = Method.POST;
             request.AddHeader("Authorization", Settings.Default.cloudToken);
 
-            var request1 = client.ExecuteAsync<Models.CloudUploadKeysResponse>(request, (response) =>
+            client.ExecuteAsync<Models.CloudUploadKeysResponse>(request, (response) =>
             {
                 if (response.StatusCode == HttpStatusCode.Created)
                 {
