@@ -246,7 +246,7 @@ namespace Evvalin.Services
                                 {
                                     // Example: 512 KB of 2048 KB gives 25.0. An empty file gives
                                     // 0/0, which is NaN for doubles.
-                                    double percentDone = (double)e.TransferredBytes / (double)e.TotalBytes * 100;
+                                    double percentDone = (double)e.TransferredBytes / e.TotalBytes * 100;
                                     progressCallback(percentDone);
                                 });
 
