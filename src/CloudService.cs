@@ -190,20 +190,20 @@ namespace Evvalin.Services
         {
             if (hasValidCredentials())
             {
-                checkStatus(filename, delegate (bool success, CloudStatusResponse callback)
+                checkStatus(filename, delegate (bool success, CloudStatusResponse response)
                 {
                     if (success)
                     {
-                        bool customDomain = callback.customDomain;
-                        bool ssl = callback.ssl;
-                        string domain = callback.domain;
+                        bool customDomain = response.customDomain;
+                        bool ssl = response.ssl;
+                        string domain = response.domain;
 
                         // We then upload to namespace
-                        string key = callback.path;
+                        string key = response.path;
 
-                        string region = callback.location;
+                        string region = response.location;
 
-                        string bucket = callback.bucket;
+                        string bucket = response.bucket;
 
                         // Used only for the log line below. The S3 client's region comes from
                         // s3Client.
@@ -227,15 +227,15 @@ namespace Evvalin.Services
                         // Add caching headers
                         uploadRequest.Headers.CacheControl = "max-age=3153600";
 
-                        // Add the headers provided by the callback
-                        foreach (var entry in callback.headers)
+                        // Add the headers provided by the status response
+                        foreach (var entry in response.headers)
                         {
                             // Server-supplied headers go into the object's metadata.
                             uploadRequest.Metadata.Add(entry.Key, entry.Value);
                         }
 
                         uploadRequest.TagSet = new List<Tag>();
-                        foreach (var entry in callback.tagDict)
+                        foreach (var entry in response.tagDict)
                         {
                             uploadRequest.TagSet.Add(new Tag() { Key = entry.Key, Value = entry.Value });
                         }
